@@ -74,6 +74,14 @@ namespace CardReader.Tests
         }
 
         [Fact]
+        public void WithTheReaderOnNoListedPortItReportsTheInitFailure()
+        {
+            var run = new Programs().Run("CardReaderWrapper", "COM_PORTS=1 5", "PRINETO_PORT=3", "PRINETO_CARD=88012345");
+
+            Assert.Equal(new[] { "CODE=1", "CARD_ID=", "MSG=读卡器初始化失败，请检查设备连接和驱动。", "RET=0" }, run.Stdout);
+        }
+
+        [Fact]
         public void WithNoCardItReportsCode3AndPlaysThatPrompt()
         {
             var run = new Programs().Run("CardReaderWrapper");

@@ -23,11 +23,11 @@ namespace CardReader.Tests
         }
 
         [Theory]
-        [InlineData("CardSilentV2", "001_part", new[] { "CODE=-1", "CARD_ID=" })]
-        [InlineData("CardReaderWrapper", "002_part", new[] { "CODE=-1", "CARD_ID=", "RET=-1" })]
-        public void WithoutTheInstallFolderBothProgramsReportMinus1(string program, string partFolder, string[] lines)
+        [InlineData("CardSilentV2", new[] { "CODE=-1", "CARD_ID=" })]
+        [InlineData("CardReaderWrapper", new[] { "CODE=-1", "CARD_ID=", "RET=-1" })]
+        public void WithoutTheInstallFolderBothProgramsReportMinus1(string program, string[] lines)
         {
-            var run = new Programs().RunWithoutInstallFolder(program, partFolder);
+            var run = new Programs().RunWithoutInstallFolder(program);
 
             Assert.All(lines, line => Assert.Contains(line, run.Stdout));
         }

@@ -35,32 +35,29 @@ namespace CYNEVIA.DeviceLink.PrineTo
                 int initResult = ELDETIACardSDK.JSIS2_Init(_comNo);
                 LogHelper.Debug(string.Format("初始化读卡设备，端口为{0}，初始化串口JSSTCardSDK.JSIS2_Init()结果：{1}", _comNo, initResult));
                 LogHelper.Debug(string.Format("初始化读卡设备JSSTCardSDK.JSIS2_GetReturnResult()结果为：{0}", ELDETIACardSDK.JSIS2_GetReturnResult()));
-                var result = new ResultData
+                return new ResultData
                 {
                     Code = ELDETIACardSDK.JSIS2_GetReturnResult(),
                     Msg = ELDETIACardSDK.JSIS2_GetReturnResult() == 0 ? "初始化成功" : ELDETIACardSDK.JSIS2_GetReturnValue() == null ? "读卡器初始化失败，请检查设备连接和驱动。" : ELDETIACardSDK.JSIS2_GetReturnValue(),
                 };
-                return result;
             }
             catch (COMException ex)
             {
                 LogHelper.Error(ex);
-                var result = new ResultData
+                return new ResultData
                 {
                     Code = -1,
                     Msg = "COM返回异常：1、检查COM连接 2、检查COM组件是否注册",
                 };
-                return result;
             }
             catch (Exception ex)
             {
                 LogHelper.Error(ex);
-                var result = new ResultData
+                return new ResultData
                 {
                     Code = -1,
                     Msg = ex.Message,
                 };
-                return result;
             }
         }
 
@@ -185,7 +182,7 @@ namespace CYNEVIA.DeviceLink.PrineTo
         private ResultData GetResult()
         {
             var result = new ResultData();
-            var readresult = ELDETIACardSDK.JSIS2_GetIDNO(_comNo);
+            ELDETIACardSDK.JSIS2_GetIDNO(_comNo);
             // Read the value and the result right after JSIS2_GetIDNO, as the SDK requires;
             // another SDK call in between could replace them.
             var cardinfo = ELDETIACardSDK.JSIS2_GetReturnValue();
